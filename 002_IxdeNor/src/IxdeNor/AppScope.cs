@@ -1,0 +1,80 @@
+namespace IxdeNor
+{
+    using PipeJson;
+    using System;
+    using System.IO;
+    using System.ServiceModel;
+    using System.ServiceProcess;
+
+    /// <summary>
+    /// Holds process-wide settings and the logger; Initialize must run before anything calls Log,
+    /// since Log stays null until then.
+    /// </summary>
+    internal class AppScope
+    {
+        // Fields
+        public static readonly string APPLICATION_DATA_PATH = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DORMELIO");
+        public static readonly string CONNECTION_SETTING_PATH = System.IO.Path.Combine(APPLICATION_DATA_PATH, "ConnectionSetting");
+        /// <summary>
+        /// Stays null when the default connection is not CLIENT, when no file name matches, or when
+        /// reading settings throws.
+        /// </summary>
+        public static global::IxdeNor.Setting.ConnectionSettingEntity DefaultConnetCliet = null;
+        public static Logging.Logger Log;
+        public static readonly string USER_APPLICATION_DATA_PATH = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DORMELIO");
+        public const string SYSTEM_USER = "SYSTEM";
+        public static IxdeNor.Setting.AppSettingEntity AppSetting = null;
+
+        // Methods
+        public static void Initialize()
+        {
+            Log = new Logging.Logger(System.IO.Path.Combine(APPLICATION_DATA_PATH, "Log"), "DORMELIO.service");
+            System.AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(AppScope.CurrentDomain_UnhandledException);
+        }
+
+        /// <summary>
+        /// Never throws: any read failure is swallowed and AppSetting falls back to a new default
+        /// entity.
+        /// </summary>
+        public static void ReadAppSetting()
+        {
+            try
+            {        
+                AppScope.AppSetting = IxdeNor.Setting.AppSettingEntity.Read();
+                if (AppScope.AppSetting.DefaultConnection == IxdeNor.Setting.DEFAILT_CONNECTION.CLIENT)
+                {
+                    // No break, so if several entries share the file name, the last one read wins.
+                    foreach (IxdeNor.Setting.ConnectionSettingEntity entity in IxdeNor.Setting.ConnectionSettingEntity.Read())
+                    {
+                        if (entity.FileName == AppScope.AppSetting.ConnectionFileName)
+                        {
+                            AppScope.DefaultConnetCliet = entity;
+                        }
+                    }
+                }
+                else
+                {
+                    AppScope.DefaultConnetCliet = null;
+                }
+                
+            }
+            catch (System.Exception)
+            {
+            }
+            // Also covers a read that threw before assigning, so callers can rely on AppSetting
+            // being non-null afterwards.
+            if (AppScope.AppSetting == null)
+            {
+                AppScope.AppSetting = new IxdeNor.Setting.AppSettingEntity();
+            }
+        }
+
+        // Events
+        private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        {
+            // Runs only if Log was created by Initialize; a null Log here would throw inside the
+            // handler.
+            AppScope.Log.Write((Exception)e.ExceptionObject);
+        }
+    }
+}

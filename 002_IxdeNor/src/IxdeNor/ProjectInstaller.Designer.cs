@@ -1,0 +1,58 @@
+namespace IxdeNor
+{
+    partial class ProjectInstaller
+    {
+        /// <summary>
+        /// 必要なデザイナー変数です。
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary> 
+        /// 使用中のリソースをすべてクリーンアップします。
+        /// </summary>
+        /// <param name="disposing">マネージ リソースを破棄する場合は true を指定し、その他の場合は false を指定します。</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region コンポーネント デザイナーで生成されたコード
+
+        /// <summary>
+        /// デザイナー サポートに必要なメソッドです。このメソッドの内容を
+        /// コード エディターで変更しないでください。
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.IxdeNorProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
+            this.IxdeNorInstaller = new System.ServiceProcess.ServiceInstaller();
+            // 
+            // IxdeNorProcessInstaller
+            // 
+            this.IxdeNorProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.IxdeNorProcessInstaller.Password = null;
+            this.IxdeNorProcessInstaller.Username = null;
+            // 
+            // IxdeNorInstaller
+            // 
+            this.IxdeNorInstaller.ServiceName = "IxdeNor";
+            this.IxdeNorInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            // 
+            // ProjectInstaller
+            // 
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.IxdeNorProcessInstaller,
+            this.IxdeNorInstaller});
+
+        }
+
+        #endregion
+
+        private System.ServiceProcess.ServiceProcessInstaller IxdeNorProcessInstaller;
+        private System.ServiceProcess.ServiceInstaller IxdeNorInstaller;
+    }
+}

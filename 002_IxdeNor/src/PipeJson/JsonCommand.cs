@@ -1,0 +1,173 @@
+namespace PipeJson
+{
+    using System.IO;
+    using System.Runtime.Serialization;
+    using System.Runtime.Serialization.Json;
+    using System.Text;
+
+    public class JsonCommand
+    {
+        // Fields
+        private const string _tagAddress = "ADDRESS";
+        private const string _tagCmd = "CMD";
+        private const string _tagPin = "PIN";
+        private const string _tagPort = "PORT";
+        private const string _tagSubCmd = "SUBCMD";
+
+        // Methods
+        public static string GetConnectClinet(string iAddress, int iPort)
+        {
+            JsonConnectEntity entity1 = new JsonConnectEntity();
+            // CMD 1 matches the connect branch in Parse, so the reply round-trips as
+            // JsonConnectEntity.
+            entity1.CMD = 1;
+            entity1.ADDRESS = iAddress;
+            entity1.PORT = iPort;
+            JsonConnectEntity obj2 = entity1;
+            using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(JsonConnectEntity)).WriteObject((System.IO.Stream)stream, obj2);
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
+        }
+
+        public static string GetInputPinCode(string iPin)
+        {
+            JsonPinEntity entity1 = new JsonPinEntity();
+            // CMD 7 matches the PIN branch in Parse.
+            entity1.CMD = 7;
+            entity1.PIN = iPin;
+            JsonPinEntity obj2 = entity1;
+            using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(JsonPinEntity)).WriteObject((System.IO.Stream)stream, obj2);
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
+        }
+
+        public static string GetSimpleCmd(CMD iCmd)
+        {
+            JsonSimpleEntity entity1 = new JsonSimpleEntity();
+            // Only enum values within byte range survive this cast unchanged.
+            entity1.CMD = (byte)iCmd;
+            JsonSimpleEntity obj2 = entity1;
+            using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(JsonSimpleEntity)).WriteObject((System.IO.Stream)stream, obj2);
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Reads CMD first, then re-reads the same stream as the subtype that code maps to; callers
+        /// downcast the result based on CMD.
+        /// </summary>
+        public static JsonSimpleEntity Parse(string iJson)
+        {
+            byte[] buffer = Encoding.UTF8.GetBytes(iJson);
+            using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+            {
+                stream.Write(buffer, 0, buffer.Length);
+                stream.Seek(0L, System.IO.SeekOrigin.Begin);
+                object obj2 = new DataContractJsonSerializer(typeof(JsonSimpleEntity)).ReadObject((System.IO.Stream)stream);
+                // Codes 0, 2, 5 and any unknown value return the base entity with only CMD filled
+                // in.
+                switch (((JsonSimpleEntity)obj2).CMD)
+                {
+                    case 0:
+                        break;
+
+                    case 1:
+                        {
+                            // Rewind needed because the first ReadObject left the stream at its
+                            // end.
+                            stream.Seek(0L, System.IO.SeekOrigin.Begin);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonConnectEntity)).ReadObject((System.IO.Stream)stream);
+                            break;
+                        }
+                    case 2:
+                        break;
+
+                    // Codes 3 and 4 share the sub-command shape; only 6 carries VALUE as well.
+                    case 3:
+                        {
+                            stream.Seek(0L, System.IO.SeekOrigin.Begin);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject((System.IO.Stream)stream);
+                            break;
+                        }
+                    case 4:
+                        {
+                            stream.Seek(0L, System.IO.SeekOrigin.Begin);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject((System.IO.Stream)stream);
+                            break;
+                        }
+                    case 5:
+                        break;
+
+                    case 6:
+                        {
+                            stream.Seek(0L, System.IO.SeekOrigin.Begin);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonValueEntity)).ReadObject((System.IO.Stream)stream);
+                            break;
+                        }
+                    case 7:
+                        {
+                            stream.Seek(0L, System.IO.SeekOrigin.Begin);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonPinEntity)).ReadObject((System.IO.Stream)stream);
+                            break;
+                        }
+                    default:
+                        break;
+                }
+                // Every branch yields a JsonSimpleEntity subtype, so this cast does not produce
+                // null for parsed input.
+                return (obj2 as JsonSimpleEntity);
+            }
+        }
+
+        // Nested Types
+        [DataContract]
+        public class JsonConnectEntity : JsonSimpleEntity
+        {
+            // Fields
+            [DataMember]
+            public string ADDRESS;
+            [DataMember]
+            public int PORT;
+        }
+
+        /// <summary>
+        /// Unlike its siblings this type has no DataContract attribute.
+        /// </summary>
+        public class JsonPinEntity : JsonSimpleEntity
+        {
+            // Fields
+            [DataMember]
+            public string PIN;
+        }
+
+        [DataContract]
+        public class JsonSimpleEntity
+        {
+            // Fields
+            [DataMember]
+            public byte CMD;
+        }
+
+        [DataContract]
+        public class JsonSubCmdEntity : JsonSimpleEntity
+        {
+            // Fields
+            [DataMember]
+            public byte SUBCMD;
+        }
+
+        [DataContract]
+        public class JsonValueEntity : JsonSubCmdEntity
+        {
+            // Fields
+            [DataMember]
+            public string VALUE;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PipeJson
+{
+    /// <summary>
+    /// Empty placeholder type with no members.
+    /// </summary>
+    public class Utility
+    {
+    }
+}
