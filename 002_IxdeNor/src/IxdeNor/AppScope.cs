@@ -23,7 +23,7 @@ namespace IxdeNor
         public static Logging.Logger Log;
         public static readonly string USER_APPLICATION_DATA_PATH = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DORMELIO");
         public const string SYSTEM_USER = "SYSTEM";
-        public static IxdeNor.Setting.AppSettingEntity AppSetting = null;
+        public static global::IxdeNor.Setting.AppSettingEntity AppSetting = null;
 
         // Methods
         public static void Initialize()
@@ -40,11 +40,11 @@ namespace IxdeNor
         {
             try
             {        
-                AppScope.AppSetting = IxdeNor.Setting.AppSettingEntity.Read();
-                if (AppScope.AppSetting.DefaultConnection == IxdeNor.Setting.DEFAILT_CONNECTION.CLIENT)
+                AppScope.AppSetting = global::IxdeNor.Setting.AppSettingEntity.Read();
+                if (AppScope.AppSetting.DefaultConnection == global::IxdeNor.Setting.DEFAILT_CONNECTION.CLIENT)
                 {
                     // No break, so if several entries share the file name, the last one read wins.
-                    foreach (IxdeNor.Setting.ConnectionSettingEntity entity in IxdeNor.Setting.ConnectionSettingEntity.Read())
+                    foreach (global::IxdeNor.Setting.ConnectionSettingEntity entity in global::IxdeNor.Setting.ConnectionSettingEntity.Read())
                     {
                         if (entity.FileName == AppScope.AppSetting.ConnectionFileName)
                         {
@@ -65,7 +65,7 @@ namespace IxdeNor
             // being non-null afterwards.
             if (AppScope.AppSetting == null)
             {
-                AppScope.AppSetting = new IxdeNor.Setting.AppSettingEntity();
+                AppScope.AppSetting = new global::IxdeNor.Setting.AppSettingEntity();
             }
         }
 

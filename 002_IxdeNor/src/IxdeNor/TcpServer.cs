@@ -70,7 +70,7 @@ namespace IxdeNor
         private Dictionary<string, TcpListener> _listnerList = new Dictionary<string, TcpListener>();
         private volatile bool _isListen = false;
         private int _port;
-        private TcpClient _client;
+        private System.Net.Sockets.TcpClient _client;
 
         private Thread _getIpAddressThread;
         private AutoResetEvent _abortGetIpAddressThread;
@@ -207,7 +207,7 @@ namespace IxdeNor
 
         void _StopListener()
         {
-            if (_abort && _getIpAddressThread.IsAlive)
+            if (!_abort && _getIpAddressThread.IsAlive)
             {
                 AppScope.Log.Debug("Entry StopListener");
                 _abort = true;

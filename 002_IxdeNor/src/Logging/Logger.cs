@@ -117,6 +117,11 @@ namespace Logging
             }
         }
 
+        public void Error(string iText)
+        {
+            this._Write("[ERR]:" + iText);
+        }
+
         public void Write(string iText)
         {
             this._Write(":" + iText);
