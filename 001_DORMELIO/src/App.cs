@@ -34,7 +34,7 @@ namespace DORMELIO
         [DllImport("kernel32.dll")]
         private static extern UInt32 WaitForSingleObject(IntPtr hHandle, UInt32 dwMilliseconds);
 
-        private NotifyIconWrapper component;
+        internal NotifyIconWrapper component;
 
 
         /// <summary>
@@ -98,6 +98,8 @@ namespace DORMELIO
             {
                 DORMELIO.InfoWindow.ShowMsg();
             }
+            component = new NotifyIconWrapper();
+            component.Visible = true;
             System.Diagnostics.Debug.WriteLine(@"new NotifyIconWrapper OK");
         }
 

@@ -23,7 +23,7 @@ namespace DORMELIO
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DORMELIO");
 
 
-        private const int PIPE_RETRY_COUNT = 3;
+        internal const int PIPE_RETRY_COUNT = 3;
 
         /// <summary>
         /// 多重起動防止用キー文字列
@@ -46,7 +46,7 @@ namespace DORMELIO
 
         public static UISettingEntity UISettingEntity = UISettingEntity.Read();
         public static bool ManualConnect = false;
-        private static PipeJson.CMD _lastStatus = PipeJson.CMD.Disconnect;
+        private static PipeJson.CMD _lastStatus = PipeJson.CMD.TCP_DISCONNECT;
         public static readonly ImageSource MainIcon;
 
         static AppScope()
@@ -110,17 +110,17 @@ namespace DORMELIO
         /// <returns>bool - 接続時はtrue</returns>
         public static bool IsConnected()
         {
-            // Only the two "All" states count as connected. A plain Login counts as working but
-            // not as connected.
-            return (_lastStatus == PipeJson.CMD.AllLogin || _lastStatus == PipeJson.CMD.AllLogout);
+            // Only the two connected states count as connected. WORKING (waiting or connecting)
+            // does not.
+            return (_lastStatus == PipeJson.CMD.TCP_START_SERVER || _lastStatus == PipeJson.CMD.TCP_START_CLIENT);
         }
 
         ///<summary>手動接続時の接続状態チェック</summary>
         ///<returns>bool - 手動接続時はtrue</returns>
         public static bool IsWorkingManualConnect()
         {
-            // True only when the user chose manual connection and the last status is Login.
-            return ManualConnect && _lastStatus == PipeJson.CMD.Login;
+            // True only when the user chose manual connection and the last status is WORKING.
+            return ManualConnect && _lastStatus == PipeJson.CMD.WORKING;
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace DORMELIO
         {
             // This reflects only the latest status pushed over the pipe, so it is Disconnect, and
             // therefore false, until the first update arrives.
-            return _lastStatus == PipeJson.CMD.Login;
+            return _lastStatus == PipeJson.CMD.WORKING;
         }
 
         public static void Terminate()

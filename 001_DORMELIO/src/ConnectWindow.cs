@@ -224,7 +224,7 @@ namespace DORMELIO
 
 			// "Auto connect" is shown only when the default is Single and this entry's file is the
 			// configured one.
-			if (this._appSettingEntity.DefaultConnection == DEFAILT_CONNECTION.Single
+			if (this._appSettingEntity.DefaultConnection == DEFAILT_CONNECTION.CLIENT
 			  && this._appSettingEntity.ConnectionFileName == this._selectedConnectionSetting.FileName)
 			{
 				this.ConnectButton.Content = Properties.Resources.autoConnect;

@@ -102,7 +102,7 @@ namespace DORMELIO
                 AppScope.ManualConnect = true;
                 // ManualConnect is set before the request so that a later DISCONNECT reply is
                 // treated as a failed manual attempt.
-                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.CONNECT_REQUEST));
+                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.TCP_START_SERVER));
             }
             else if(sender == ConnectMenuItem)
             {
@@ -120,12 +120,12 @@ namespace DORMELIO
             }
             else if (sender == PauseMenuItem)
             {
-                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.PAUSE));
+                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.SLEEP));
             }
             else if (sender == DisconnectMenuItem)
             {
                 AppScope.ManualConnect = false;
-                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.DISCONNECT));
+                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.TCP_DISCONNECT));
             }
             else if(sender == SettingMenuItem)
             {
@@ -134,7 +134,7 @@ namespace DORMELIO
                 if (!AppScope.IsConnected())
                 {
                     AppScope.ManualConnect = false;
-                    AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.DISCONNECT));
+                    AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.TCP_DISCONNECT));
                 }
 
                 var settingWindow = new SettingWindow();
@@ -144,7 +144,7 @@ namespace DORMELIO
                 {
                     // The service is told to reload its settings only after the dialog is
                     // confirmed.
-                    AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.LOAD_CONFIG));
+                    AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.UPDATE_SETTING));
                 }
             }
             else if(sender == HelpMenuItem)
@@ -161,7 +161,7 @@ namespace DORMELIO
             {
                 // When the process runs as the SYSTEM account, no background launch request is
                 // sent.
-                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.LAUNCH_BG));
+                AppScope.WritePipe(JsonCommand.GetSimpleCmd(CMD.ASK_STATES));
             }
         }
 
@@ -211,8 +211,8 @@ namespace DORMELIO
         {
             switch ((CMD)jsonEntity.CMD)
             {
-                case CMD.CONNECT_REQUEST:
-                case CMD.CONNECT:
+                case CMD.TCP_START_SERVER:
+                case CMD.TCP_START_CLIENT:
                     // A successful connect ends any pending manual attempt, so a later disconnect
                     // shows no failure message.
                     AppScope.ManualConnect = false;
@@ -224,7 +224,7 @@ namespace DORMELIO
                     PauseMenuItem.Text = Properties.Resources.pause;
                     break;
 
-                case CMD.PAUSE:
+                case CMD.SLEEP:
                     AwaitingEnable = false;
                     ConnectEnable = false;
                     DisconnectEnable = true;
@@ -234,7 +234,7 @@ namespace DORMELIO
                     PauseMenuItem.Text = Properties.Resources.resume;
                     break;
 
-                case CMD.DISCONNECT:
+                case CMD.TCP_DISCONNECT:
                     TaskTrayNotifyIcon.Icon = Properties.Resources.DisConnectedButtonIcon;
                     AwaitingEnable = true;
                     ConnectEnable = true;
@@ -253,7 +253,7 @@ namespace DORMELIO
                                                        System.Windows.MessageBoxImage.Warning);
                     }
                     break;
-                case CMD.BUTTON:
+                case CMD.WORKING:
                     // Only a JsonSubCmdEntity carries SUBCMD. A plain entity, or a SUBCMD other
                     // than 0 or 1, keeps the current icon but still updates the menu state.
                     JsonCommand.JsonSubCmdEntity subCmd = jsonEntity as JsonCommand.JsonSubCmdEntity;
