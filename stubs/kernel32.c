@@ -2,7 +2,6 @@
    event handles that the DORMELIOCore stand-in hands out (event.h). Built as libkernel32.so. */
 #include <errno.h>
 #include <stdint.h>
-#include <stdlib.h>
 #include <time.h>
 #include "event.h"
 
@@ -36,10 +35,9 @@ int SetEvent(STUB_EVENT *e)
     return stub_event_set(e);
 }
 
+/* The core's events live as long as the core (its pipe event is static): nothing to free. */
 int CloseHandle(STUB_EVENT *e)
 {
-    pthread_mutex_destroy(&e->lock);
-    pthread_cond_destroy(&e->cond);
-    free(e);
+    (void)e;
     return 1;
 }
