@@ -115,6 +115,22 @@ namespace IxdeNor.Tests
         }
 
         [Fact]
+        public void AsClientWhoseSavedConnectionIsGoneAFailedConnectIsReported()
+        {
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.CLIENT, ConnectionFileName = "Connection.gone.test.json" });
+            using (var service = ServiceHarness.MonoService("gone"))
+            using (var pipe = service.Pipe())
+            {
+                pipe.WriteLine(Connect("198.18.0.3", 54019));
+                Assert.Equal(ConnectingAsClient, pipe.ReadLine());
+                Assert.Equal(LinkLost, pipe.ReadLine());
+                Assert.Null(pipe.ReadLine(1000)); // no default connection to reconnect to
+                pipe.WriteLine("{\"CMD\":5}");
+                Assert.Equal(Disconnected, pipe.ReadLine());
+            }
+        }
+
+        [Fact]
         public void StatusSleepAndTestCommandsAreAnsweredAndTheOthersAreNot()
         {
             using (var service = ServiceHarness.InProcess())
@@ -217,6 +233,21 @@ namespace IxdeNor.Tests
                 pipe.WriteLine("{\"CMD\":0}");
                 Assert.Equal(ListeningAsServer, pipe.ReadLine());
                 Assert.True(service.Terminate(15000), "the stopped service did not exit");
+            }
+        }
+
+        [Fact]
+        public void AStopWithAConnectedPeerIsNotTakenForALostLink()
+        {
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.SERVER, DefaultPort = 54016 });
+            var service = ServiceHarness.InProcess();
+            using (var pipe = service.Pipe())
+            using (Peer(54016))
+            {
+                try { Assert.Equal(ConnectedAsServer, pipe.ReadLine()); }
+                finally { service.Dispose(); }
+                Assert.Null(pipe.ReadLine(2000));
+                Assert.Throws<SocketException>(() => Peer(54016));
             }
         }
 

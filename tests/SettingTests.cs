@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using IxdeNor.Setting;
 using Xunit;
 
@@ -51,12 +52,31 @@ namespace IxdeNor.Tests
                 SettingsFiles.Write(new ConnectionSettingEntity { Name = "mid", Address = "198.18.0.3", Port = 3, FileName = "Connection.mid.json", LastUsed = now.AddDays(-1) });
                 SettingsFiles.Write(new ConnectionSettingEntity { Name = "prefix", FileName = "Other.json", LastUsed = now });
                 SettingsFiles.Write(new ConnectionSettingEntity { Name = "extension", FileName = "Connection.txt", LastUsed = now });
+                SettingsFiles.Write(new ConnectionSettingEntity { Name = "سلام عليكم", FileName = "Connection.arabic.json", LastUsed = now.AddDays(-3) });
 
                 var read = ConnectionSettingEntity.Read();
-                Assert.Equal(new[] { "new", "mid", "old" }, read.Select(c => c.Name));
+                Assert.Equal(new[] { "new", "mid", "old", "سلام عليكم" }, read.Select(c => c.Name));
                 Assert.Equal("198.18.0.2", read[0].Address);
                 Assert.Equal(2, read[0].Port);
                 Assert.Equal("Connection.new.json", read[0].FileName);
+            }
+        }
+
+        [Fact]
+        public void ANewConnectionFileNameIsOneNotTakenYet()
+        {
+            using (SettingsFiles.Aside(AppScope.CONNECTION_SETTING_PATH))
+            {
+                Directory.CreateDirectory(AppScope.CONNECTION_SETTING_PATH);
+                var now = DateTime.Now;
+                foreach (var taken in new[] { now, now.AddSeconds(1) })
+                {
+                    File.WriteAllText(Path.Combine(AppScope.CONNECTION_SETTING_PATH, "Connection." + taken.ToString("yyyyMMddHHmmss") + ".json"), "");
+                }
+                var create = Task.Run(() => ConnectionSettingEntity.CreateFileName());
+                Assert.True(create.Wait(10000), "no free name was made");
+                Assert.StartsWith("Connection.", create.Result);
+                Assert.False(File.Exists(Path.Combine(AppScope.CONNECTION_SETTING_PATH, create.Result)));
             }
         }
     }

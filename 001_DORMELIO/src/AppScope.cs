@@ -55,6 +55,7 @@ namespace DORMELIO
             // ImageSource.
             MemoryStream s = new MemoryStream();
             Resources.DORMELIOIcon.Save(s);
+            s.Position = 0;
             MainIcon = System.Windows.Media.Imaging.BitmapFrame.Create(s);
         }
 
@@ -179,6 +180,7 @@ namespace DORMELIO
                     if (hMutex != IntPtr.Zero)
                     {
                         AppScope.CloseHandle(hMutex);
+                        hMutex = IntPtr.Zero;
                     }
                     MessageBox.Show(string.Format(Resources.shutdownMsg, Resources.appName), Resources.appName, MessageBoxButton.OK, MessageBoxImage.Information);
                 }

@@ -164,6 +164,12 @@ namespace DORMELIO
 		/// <param name="e"></param>
 		private void ConnectButton_Click(object sender, RoutedEventArgs e)
 		{
+			// In edit mode this button is "save & connect": the edit is saved first.
+			if (this._editMode && !this._SaveConnection())
+			{
+				return;
+			}
+
 			// Index 0 is the one-time entry, which is never stored. Only saved entries get
 			// LastUsed updated, and LastUsed drives the load order.
 			if (this.ConnectionComboBox.SelectedIndex > 0)
@@ -406,7 +412,8 @@ namespace DORMELIO
 			}
 
 			//検証
-			if (int.Parse(this.PortTextBox.Text) < 0)
+			int port = int.Parse(this.PortTextBox.Text);
+			if (port < 1 || port > 65535)
 			{
 				MessageBox.Show(String.Format(Properties.Resources.invalidInputMsg, Properties.Resources.port),
 					Properties.Resources.error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -456,10 +463,16 @@ namespace DORMELIO
 				}
 
 				//再編集のために前に戻す
+				// As in SelectionChanged, the handlers are detached so the restore is not read as a
+				// user edit that jumps to the one-time entry.
 				if (this._selectedConnectionSetting != null)
 				{
+					this.AddressTextBox.TextChanged -= (TextChangedEventHandler)this._addressChangedEventHandler;
+					this.PortTextBox.TextChanged -= (TextChangedEventHandler)this._portChangedEventHandler;
 					this.AddressTextBox.Text = this._selectedConnectionSetting.Address;
 					this.PortTextBox.Text = this._selectedConnectionSetting.Port.ToString();
+					this.AddressTextBox.TextChanged += (TextChangedEventHandler)this._addressChangedEventHandler;
+					this.PortTextBox.TextChanged += (TextChangedEventHandler)this._portChangedEventHandler;
 				}
 			}
 		}

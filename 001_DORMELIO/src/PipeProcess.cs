@@ -160,19 +160,20 @@ namespace DORMELIO
                 return false;
             }
 
-            //パイプがつながっていない場合は再接続を試みる
-            if (_hPipe == IntPtr.Zero)
-            {
-                //要求を保持
-                _reservationJson = iJson;
-
-                // When the connect fails, _hPipe is still zero and is passed to WritePipeClient
-                // below.
-                Connect();
-            }
-
             lock (this)
             {
+                //パイプがつながっていない場合は再接続を試みる
+                if (_hPipe == IntPtr.Zero)
+                {
+                    //要求を保持
+                    _reservationJson = iJson;
+
+                    // Connect sends the reserved request itself once the pipe is open, so it is
+                    // not written again here.
+                    Connect();
+                    return (_hPipe != IntPtr.Zero);
+                }
+
                 //リトライは行わない
                 return (WritePipeClient(_hPipe, iJson) != 0);
             }
@@ -196,35 +197,39 @@ namespace DORMELIO
         public String GetJsonString()
         {
             AppScope.Log.Debug("Entry GetJsonString");
-            //受信したJsonを取得
-            if (_hPipe == IntPtr.Zero)
-            {
-                return null;
-            }
-
             Byte[] buf = null;
-            // The first call, with a null buffer and size 0, returns the number of bytes needed.
-            int BufSize = (int)GetJsonData(_hPipe, IntPtr.Zero, 0);
-            IntPtr oBuf = Marshal.AllocHGlobal(BufSize);
-            try
+            // The pipe is read under the lock, so DisConnect cannot free it meanwhile.
+            lock (this)
             {
-                GetJsonData(_hPipe, oBuf, (uint)BufSize);
-
-                // This check comes after AllocHGlobal and the second call, so a size of 0 still
-                // goes through allocation and the finally block.
-                if (BufSize <= 0)
+                //受信したJsonを取得
+                if (_hPipe == IntPtr.Zero)
                 {
-                    AppScope.Log.Debug("Json Size 0");
                     return null;
                 }
 
-                //戻り値はバイト列
-                buf = new Byte[BufSize];
-                System.Runtime.InteropServices.Marshal.Copy(oBuf, buf, 0, BufSize);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(oBuf);
+                // The first call, with a null buffer and size 0, returns the number of bytes needed.
+                int BufSize = (int)GetJsonData(_hPipe, IntPtr.Zero, 0);
+                IntPtr oBuf = Marshal.AllocHGlobal(BufSize);
+                try
+                {
+                    GetJsonData(_hPipe, oBuf, (uint)BufSize);
+
+                    // This check comes after AllocHGlobal and the second call, so a size of 0 still
+                    // goes through allocation and the finally block.
+                    if (BufSize <= 0)
+                    {
+                        AppScope.Log.Debug("Json Size 0");
+                        return null;
+                    }
+
+                    //戻り値はバイト列
+                    buf = new Byte[BufSize];
+                    System.Runtime.InteropServices.Marshal.Copy(oBuf, buf, 0, BufSize);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(oBuf);
+                }
             }
 
             if (buf == null)

@@ -43,6 +43,7 @@ namespace IxdeNor
                 AppScope.AppSetting = global::IxdeNor.Setting.AppSettingEntity.Read();
                 if (AppScope.AppSetting.DefaultConnection == global::IxdeNor.Setting.DEFAILT_CONNECTION.CLIENT)
                 {
+                    AppScope.DefaultConnetCliet = null;
                     // No break, so if several entries share the file name, the last one read wins.
                     foreach (global::IxdeNor.Setting.ConnectionSettingEntity entity in global::IxdeNor.Setting.ConnectionSettingEntity.Read())
                     {

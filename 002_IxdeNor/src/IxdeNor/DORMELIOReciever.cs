@@ -133,10 +133,9 @@ namespace IxdeNor {
             // Passes true when running as a Windows service and false when started interactively.
             DORMELIOReciever.StartServer(!Environment.UserInteractive, csf);
 
+            _stoped = false;
             _pipeJsonThread = new Thread(_pipeRead);
             _pipeJsonThread.Start();
-
-            _stoped = false;
         }
 
         public void Stop() {
@@ -240,7 +239,7 @@ namespace IxdeNor {
                         _tcpProcess = TcpServer.Start(AppScope.AppSetting.DefaultPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x00);
                     } else if (bTcpServer == false &&
-                        AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT &&
+                        AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT && AppScope.DefaultConnetCliet != null &&
                         strCliendAddress == AppScope.DefaultConnetCliet.Address && iClientPort == AppScope.DefaultConnetCliet.Port) {
                         _tcpProcess = new TcpClient(strCliendAddress, iClientPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x01);

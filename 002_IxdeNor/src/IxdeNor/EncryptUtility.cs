@@ -40,9 +40,11 @@ namespace IxdeNor
         {
             CspParameters cspParams = new CspParameters();
             cspParams.KeyContainerName = CONTAINER_NAME;
-            RSACryptoServiceProvider provider = new RSACryptoServiceProvider(cspParams);
-            // false selects PKCS#1 v1.5 padding; input longer than one 128-byte block throws.
-            return provider.Decrypt(data, false);
+            using (RSACryptoServiceProvider provider = new RSACryptoServiceProvider(cspParams))
+            {
+                // false selects PKCS#1 v1.5 padding; input longer than one 128-byte block throws.
+                return provider.Decrypt(data, false);
+            }
         }
 
         public static void DeleteKeys(string containerName)

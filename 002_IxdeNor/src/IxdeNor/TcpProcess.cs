@@ -110,7 +110,7 @@ namespace IxdeNor
 
         void SignalDisConnect()
         {
-            if ((_status != TCP_STATUS.DISCONNECT) && (DiscaonnetListener == null))
+            if ((_status == TCP_STATUS.DISCONNECT) || (DiscaonnetListener == null))
             {
                 return;
             }

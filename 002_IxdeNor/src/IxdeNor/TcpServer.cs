@@ -141,8 +141,6 @@ namespace IxdeNor
 
         private void AcceptRequestCallback(IAsyncResult ar)
         {
-            _status = TCP_STATUS.CONNECTED;
-
             AppScope.Log.Debug("AcceptRequestが呼び出されました。");
             if (!ar.IsCompleted)
             {
@@ -162,6 +160,7 @@ namespace IxdeNor
                 AppScope.Log.Debug("接続要求。 Address=" + ((IPEndPoint)listener.LocalEndpoint).Address.ToString() + " Port=" + ((IPEndPoint)listener.LocalEndpoint).Port.ToString()); ;
 
                 _client = listener.EndAcceptTcpClient(ar);
+                _status = TCP_STATUS.CONNECTED;
 
                 _client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 _client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);

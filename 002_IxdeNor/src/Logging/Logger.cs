@@ -56,7 +56,7 @@ namespace Logging
         {
             try
             {
-                this._Write("[DBG]:" + iEx.ToString() + System.Environment.NewLine + iEx.StackTrace.ToString());
+                this._Write("[DBG]:" + iEx.ToString() + System.Environment.NewLine + iEx.StackTrace);
             }
             catch (Exception)
             {
@@ -131,7 +131,7 @@ namespace Logging
         {
             try
             {
-                this._Write(":" + iEx.ToString() + System.Environment.NewLine + iEx.StackTrace.ToString());
+                this._Write(":" + iEx.ToString() + System.Environment.NewLine + iEx.StackTrace);
             }
             catch (Exception)
             {

@@ -136,9 +136,7 @@ namespace PipeJson
             public int PORT;
         }
 
-        /// <summary>
-        /// Unlike its siblings this type has no DataContract attribute.
-        /// </summary>
+        [DataContract]
         public class JsonPinEntity : JsonSimpleEntity
         {
             // Fields

@@ -47,7 +47,7 @@ namespace IxdeNor.Setting
 
             //設定ファイルを読み込み
             using (FileStream fs = new FileStream(l_filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (StreamReader sr = new StreamReader(fs, Encoding.Unicode))
+            using (StreamReader sr = new StreamReader(fs, Encoding.UTF8))
             {
                 try
                 {

@@ -79,7 +79,7 @@ namespace IxdeNor.Setting
                 }
 
                 //ファイルを開く
-                using (StreamReader sr = new StreamReader(l_file, Encoding.Unicode))
+                using (StreamReader sr = new StreamReader(l_file, Encoding.UTF8))
                 {
                     try
                     {
@@ -170,6 +170,7 @@ namespace IxdeNor.Setting
                     break;
                 }
                 Thread.Sleep(500);
+                l_now = DateTime.Now;
             }
 
             return l_fileName;
