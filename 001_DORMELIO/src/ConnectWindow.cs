@@ -228,7 +228,7 @@ namespace DORMELIO
 			
 			this.EditButton.Content = Properties.Resources.edit;
 
-			// "Auto connect" is shown only when the default is Single and this entry's file is the
+			// "Auto connect" is shown only when the default is CLIENT and this entry's file is the
 			// configured one.
 			if (this._appSettingEntity.DefaultConnection == DEFAILT_CONNECTION.CLIENT
 			  && this._appSettingEntity.ConnectionFileName == this._selectedConnectionSetting.FileName)
