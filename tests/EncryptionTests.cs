@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using IxdeNor.Setting;
@@ -16,6 +17,8 @@ namespace IxdeNor.Tests
         T Callback<T>(string method) where T : class => Delegate.CreateDelegate(typeof(T), _reciever, method) as T;
 
         public void Dispose() => SettingsFiles.Clear();
+
+        static BigInteger Unsigned(byte[] bigEndian) => new BigInteger(bigEndian.Reverse().Concat(new byte[] { 0 }).ToArray());
 
         [Fact]
         public void NeedEncryptionFollowsIsEncrypt()
@@ -55,7 +58,14 @@ namespace IxdeNor.Tests
                 Marshal.Copy(plain, decrypted, 0, size);
                 Assert.Equal(secret, decrypted);
 
-                Marshal.Copy(Enumerable.Repeat((byte)0xFF, 128).ToArray(), 0, block, 128);
+                // Not every block fails (Mono's PKCS#1 check is loose): a padded block with no
+                // zero before its message does, whatever the key.
+                RSAParameters pub = rsa.ExportParameters(false);
+                byte[] noSeparator = new byte[128];
+                noSeparator[1] = 2;
+                for (int i = 2; i < noSeparator.Length; i++) noSeparator[i] = 0xFF;
+                byte[] bad = BigInteger.ModPow(Unsigned(noSeparator), Unsigned(pub.Exponent), Unsigned(pub.Modulus)).ToByteArray().Reverse().SkipWhile(b => b == 0).ToArray();
+                Marshal.Copy(new byte[128 - bad.Length].Concat(bad).ToArray(), 0, block, 128);
                 decrypt(block, plain, out size);
                 Assert.Equal(-1, size);
             }
