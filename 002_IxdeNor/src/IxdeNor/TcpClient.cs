@@ -38,8 +38,8 @@ namespace IxdeNor
         /// <param name="iIpAddress"></param>
         /// <param name="iPort"></param>
         public TcpClient(string iIpAddress, int iPort,
-            Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDiscaonnetListener)
-            : base(iConnectListener, iDataReceiveListener, iDiscaonnetListener)
+            Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDisconnectListener)
+            : base(iConnectListener, iDataReceiveListener, iDisconnectListener)
         {
             // The status is CONNECTING before the connect begins, so the callback's result
             // overwrites it.
@@ -75,7 +75,7 @@ namespace IxdeNor
 
                 _status = TCP_STATUS.DISCONNECT;
 
-                if (DiscaonnetListener != null)
+                if (DisconnectListener != null)
                 {
                     //ServiceRestart時に先にクライアントとの接続が切断されるため若干遅延を入れる。
                     if (AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT && AppScope.DefaultConnetCliet != null && _ipAddress == AppScope.DefaultConnetCliet.Address && _port == AppScope.DefaultConnetCliet.Port)
@@ -86,7 +86,7 @@ namespace IxdeNor
                     }
                     AppScope.Log.Debug("ConnectedCallback Disconnect");
 
-                    DiscaonnetListener();
+                    DisconnectListener();
                 }
             }
             else

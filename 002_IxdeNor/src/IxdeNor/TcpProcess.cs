@@ -23,7 +23,7 @@ namespace IxdeNor
 
         public Action ConnectListener;
         public Func<byte[], int, bool> DataReceiveListener;
-        public Action DiscaonnetListener;
+        public Action DisconnectListener;
 
         protected TCP_STATUS _status = TCP_STATUS.NONE;
         public TCP_STATUS Status
@@ -36,11 +36,11 @@ namespace IxdeNor
 
         protected byte[] _buffer = new byte[BUFFER_SIZE];
 
-        public TcpProcess(Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDiscaonnetListener)
+        public TcpProcess(Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDisconnectListener)
         {
             ConnectListener = iConnectListener;
             DataReceiveListener = iDataReceiveListener;
-            DiscaonnetListener = iDiscaonnetListener;
+            DisconnectListener = iDisconnectListener;
         }
 
         protected void SetupDataReadEvent(NetworkStream iStream)
@@ -110,14 +110,14 @@ namespace IxdeNor
 
         void SignalDisConnect()
         {
-            if ((_status == TCP_STATUS.DISCONNECT) || (DiscaonnetListener == null))
+            if ((_status == TCP_STATUS.DISCONNECT) || (DisconnectListener == null))
             {
                 return;
             }
 
             _status = TCP_STATUS.DISCONNECT;
             AppScope.Log.Debug("SignalDisConnect Disconnect");
-            DiscaonnetListener();
+            DisconnectListener();
         }
 
         public abstract ushort Write(byte[] iBuf);

@@ -10,11 +10,11 @@ namespace IxdeNor
     {
         private static TcpServer _instance;
 
-        public static TcpServer Start(int iPort, Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDiscaonnetListener)
+        public static TcpServer Start(int iPort, Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDisconnectListener)
         {
             if (_instance == null)
             {
-                _instance = new TcpServer(iPort, iConnectListener, iDataReceiveListener, iDiscaonnetListener);
+                _instance = new TcpServer(iPort, iConnectListener, iDataReceiveListener, iDisconnectListener);
             }
 
             lock (_instance)
@@ -77,8 +77,8 @@ namespace IxdeNor
 
         private volatile bool _abort;
 
-        private TcpServer(int iPort, Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDiscaonnetListener)
-            : base(iConnectListener, iDataReceiveListener, iDiscaonnetListener)
+        private TcpServer(int iPort, Action iConnectListener, Func<byte[], int, bool> iDataReceiveListener, Action iDisconnectListener)
+            : base(iConnectListener, iDataReceiveListener, iDisconnectListener)
         {
             _abortGetIpAddressThread = new AutoResetEvent(false);
         }
