@@ -19,7 +19,7 @@ namespace IxdeNor
         /// Stays null when the default connection is not CLIENT, when no file name matches, or when
         /// reading settings throws.
         /// </summary>
-        public static global::IxdeNor.Setting.ConnectionSettingEntity DefaultConnetCliet = null;
+        public static global::IxdeNor.Setting.ConnectionSettingEntity DefaultConnectClient = null;
         public static Logging.Logger Log;
         public static readonly string USER_APPLICATION_DATA_PATH = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DORMELIO");
         public const string SYSTEM_USER = "SYSTEM";
@@ -43,19 +43,19 @@ namespace IxdeNor
                 AppScope.AppSetting = global::IxdeNor.Setting.AppSettingEntity.Read();
                 if (AppScope.AppSetting.DefaultConnection == global::IxdeNor.Setting.DEFAILT_CONNECTION.CLIENT)
                 {
-                    AppScope.DefaultConnetCliet = null;
+                    AppScope.DefaultConnectClient = null;
                     // No break, so if several entries share the file name, the last one read wins.
                     foreach (global::IxdeNor.Setting.ConnectionSettingEntity entity in global::IxdeNor.Setting.ConnectionSettingEntity.Read())
                     {
                         if (entity.FileName == AppScope.AppSetting.ConnectionFileName)
                         {
-                            AppScope.DefaultConnetCliet = entity;
+                            AppScope.DefaultConnectClient = entity;
                         }
                     }
                 }
                 else
                 {
-                    AppScope.DefaultConnetCliet = null;
+                    AppScope.DefaultConnectClient = null;
                 }
                 
             }

@@ -239,8 +239,8 @@ namespace IxdeNor {
                         _tcpProcess = TcpServer.Start(AppScope.AppSetting.DefaultPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x00);
                     } else if (bTcpServer == false &&
-                        AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT && AppScope.DefaultConnetCliet != null &&
-                        strCliendAddress == AppScope.DefaultConnetCliet.Address && iClientPort == AppScope.DefaultConnetCliet.Port) {
+                        AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null &&
+                        strCliendAddress == AppScope.DefaultConnectClient.Address && iClientPort == AppScope.DefaultConnectClient.Port) {
                         _tcpProcess = new TcpClient(strCliendAddress, iClientPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x01);
                     }

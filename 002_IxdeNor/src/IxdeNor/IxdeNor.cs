@@ -47,9 +47,9 @@ namespace IxdeNor
                     break;
                 case Setting.DEFAILT_CONNECTION.CLIENT:
                     // In client mode nothing connects unless a default client is configured.
-                    if (AppScope.DefaultConnetCliet != null)
+                    if (AppScope.DefaultConnectClient != null)
                     {
-                        _reciever.AutoConnectForServiceStart(AppScope.DefaultConnetCliet.Address, AppScope.DefaultConnetCliet.Port);
+                        _reciever.AutoConnectForServiceStart(AppScope.DefaultConnectClient.Address, AppScope.DefaultConnectClient.Port);
                     }
                     break;
             }
@@ -114,9 +114,9 @@ namespace IxdeNor
                         _reciever.AutoConnectForServiceStart(string.Empty, AppScope.AppSetting.DefaultPort);
                         break;
                     case Setting.DEFAILT_CONNECTION.CLIENT:
-                        if (AppScope.DefaultConnetCliet != null)
+                        if (AppScope.DefaultConnectClient != null)
                         {
-                            _reciever.AutoConnectForServiceStart(AppScope.DefaultConnetCliet.Address, AppScope.DefaultConnetCliet.Port);
+                            _reciever.AutoConnectForServiceStart(AppScope.DefaultConnectClient.Address, AppScope.DefaultConnectClient.Port);
                         }
                         break;
                 }
