@@ -59,7 +59,7 @@ namespace IxdeNor.Tests
         [Fact]
         public void AsServerItListensAtStartAndAgainWhenTheLinkIsLost()
         {
-            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.SERVER, DefaultPort = 54011 });
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAULT_CONNECTION.SERVER, DefaultPort = 54011 });
             using (var service = ServiceHarness.InProcess())
             using (var pipe = service.Pipe())
             {
@@ -90,7 +90,7 @@ namespace IxdeNor.Tests
             var listener = new TcpListener(IPAddress.Loopback, 54012);
             listener.Start();
             SettingsFiles.Write(new ConnectionSettingEntity { Name = "peer", Address = "127.0.0.1", Port = 54012, FileName = "Connection.test.json", LastUsed = DateTime.Now });
-            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.CLIENT, ConnectionFileName = "Connection.test.json" });
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAULT_CONNECTION.CLIENT, ConnectionFileName = "Connection.test.json" });
             try
             {
                 using (var service = ServiceHarness.InProcess())
@@ -117,7 +117,7 @@ namespace IxdeNor.Tests
         [Fact]
         public void AsClientWhoseSavedConnectionIsGoneAFailedConnectIsReported()
         {
-            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.CLIENT, ConnectionFileName = "Connection.gone.test.json" });
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAULT_CONNECTION.CLIENT, ConnectionFileName = "Connection.gone.test.json" });
             using (var service = ServiceHarness.MonoService("gone"))
             using (var pipe = service.Pipe())
             {
@@ -239,7 +239,7 @@ namespace IxdeNor.Tests
         [Fact]
         public void AStopWithAConnectedPeerIsNotTakenForALostLink()
         {
-            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.SERVER, DefaultPort = 54016 });
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAULT_CONNECTION.SERVER, DefaultPort = 54016 });
             var service = ServiceHarness.InProcess();
             using (var pipe = service.Pipe())
             using (Peer(54016))
@@ -259,7 +259,7 @@ namespace IxdeNor.Tests
         [Fact]
         public void OnSuspendTheLinkIsDroppedAndOnResumeTheServerListensAgain()
         {
-            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAILT_CONNECTION.SERVER, DefaultPort = 54015 });
+            SettingsFiles.Write(new AppSettingEntity { DefaultConnection = DEFAULT_CONNECTION.SERVER, DefaultPort = 54015 });
             var powered = new PoweredService();
             using (var service = ServiceHarness.InProcess(powered))
             using (var pipe = service.Pipe())

@@ -23,14 +23,14 @@ namespace IxdeNor.Tests
 
                 SettingsFiles.Write(new AppSettingEntity
                 {
-                    DefaultConnection = DEFAILT_CONNECTION.CLIENT,
+                    DefaultConnection = DEFAULT_CONNECTION.CLIENT,
                     ConnectionFileName = "Connection.a.json",
                     DefaultPort = 50001,
                     IsEncrypt = false,
                     ShownInformation = 1,
                 });
                 var read = AppSettingEntity.Read();
-                Assert.Equal(DEFAILT_CONNECTION.CLIENT, read.DefaultConnection);
+                Assert.Equal(DEFAULT_CONNECTION.CLIENT, read.DefaultConnection);
                 Assert.Equal("Connection.a.json", read.ConnectionFileName);
                 Assert.Equal(50001, read.DefaultPort);
                 Assert.False(read.IsEncrypt);

@@ -230,7 +230,7 @@ namespace DORMELIO
 
 			// "Auto connect" is shown only when the default is CLIENT and this entry's file is the
 			// configured one.
-			if (this._appSettingEntity.DefaultConnection == DEFAILT_CONNECTION.CLIENT
+			if (this._appSettingEntity.DefaultConnection == DEFAULT_CONNECTION.CLIENT
 			  && this._appSettingEntity.ConnectionFileName == this._selectedConnectionSetting.FileName)
 			{
 				this.ConnectButton.Content = Properties.Resources.autoConnect;

@@ -47,8 +47,8 @@ namespace DORMELIO
             this.ClientRadioButton.IsEnabled = connections.Count > 0;
 
             this.NoneRadioButton.IsChecked = true;
-            this.ServerRadioButton.IsChecked = this._appSettingEntity.DefaultConnection == DEFAILT_CONNECTION.SERVER;
-            this.ClientRadioButton.IsChecked = this._appSettingEntity.DefaultConnection == DEFAILT_CONNECTION.CLIENT && connections.Count > 0;
+            this.ServerRadioButton.IsChecked = this._appSettingEntity.DefaultConnection == DEFAULT_CONNECTION.SERVER;
+            this.ClientRadioButton.IsChecked = this._appSettingEntity.DefaultConnection == DEFAULT_CONNECTION.CLIENT && connections.Count > 0;
             this.DefaultPortTextBox.Text = this._appSettingEntity.DefaultPort.ToString();
             this.EncryptCheckBox.IsChecked = this._appSettingEntity.IsEncrypt;
         }
@@ -65,17 +65,17 @@ namespace DORMELIO
 
             if (this.ServerRadioButton.IsChecked == true)
             {
-                this._appSettingEntity.DefaultConnection = DEFAILT_CONNECTION.SERVER;
+                this._appSettingEntity.DefaultConnection = DEFAULT_CONNECTION.SERVER;
                 this._appSettingEntity.ConnectionFileName = string.Empty;
             }
             else if (this.ClientRadioButton.IsChecked == true)
             {
-                this._appSettingEntity.DefaultConnection = DEFAILT_CONNECTION.CLIENT;
+                this._appSettingEntity.DefaultConnection = DEFAULT_CONNECTION.CLIENT;
                 this._appSettingEntity.ConnectionFileName = ((ConnectionSettingEntity)this.ConnectionComboBox.SelectedItem).FileName;
             }
             else
             {
-                this._appSettingEntity.DefaultConnection = DEFAILT_CONNECTION.NONE;
+                this._appSettingEntity.DefaultConnection = DEFAULT_CONNECTION.NONE;
                 this._appSettingEntity.ConnectionFileName = string.Empty;
             }
             this._appSettingEntity.DefaultPort = port;

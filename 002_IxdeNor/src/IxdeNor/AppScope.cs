@@ -41,7 +41,7 @@ namespace IxdeNor
             try
             {        
                 AppScope.AppSetting = global::IxdeNor.Setting.AppSettingEntity.Read();
-                if (AppScope.AppSetting.DefaultConnection == global::IxdeNor.Setting.DEFAILT_CONNECTION.CLIENT)
+                if (AppScope.AppSetting.DefaultConnection == global::IxdeNor.Setting.DEFAULT_CONNECTION.CLIENT)
                 {
                     AppScope.DefaultConnectClient = null;
                     // No break, so if several entries share the file name, the last one read wins.

@@ -235,11 +235,11 @@ namespace IxdeNor {
                     // A server is restarted only when the default is server mode. A client is
                     // restarted only when the default is client mode and the address and port
                     // match the default client exactly.
-                    if (bTcpServer && AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.SERVER) {
+                    if (bTcpServer && AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.SERVER) {
                         _tcpProcess = TcpServer.Start(AppScope.AppSetting.DefaultPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x00);
                     } else if (bTcpServer == false &&
-                        AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null &&
+                        AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null &&
                         strCliendAddress == AppScope.DefaultConnectClient.Address && iClientPort == AppScope.DefaultConnectClient.Port) {
                         _tcpProcess = new TcpClient(strCliendAddress, iClientPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x01);

@@ -40,12 +40,12 @@ namespace IxdeNor
 
             switch (AppScope.AppSetting.DefaultConnection)
             {
-                case Setting.DEFAILT_CONNECTION.SERVER:
+                case Setting.DEFAULT_CONNECTION.SERVER:
                     AppScope.Log.Debug("Auto Connect Server");
                     // In server mode an empty address is passed with the configured default port.
                     _reciever.AutoConnectForServiceStart(string.Empty, AppScope.AppSetting.DefaultPort);
                     break;
-                case Setting.DEFAILT_CONNECTION.CLIENT:
+                case Setting.DEFAULT_CONNECTION.CLIENT:
                     // In client mode nothing connects unless a default client is configured.
                     if (AppScope.DefaultConnectClient != null)
                     {
@@ -110,10 +110,10 @@ namespace IxdeNor
                 // Resume uses the settings reread at the last suspend, not those read at start.
                 switch (AppScope.AppSetting.DefaultConnection)
                 {
-                    case Setting.DEFAILT_CONNECTION.SERVER:
+                    case Setting.DEFAULT_CONNECTION.SERVER:
                         _reciever.AutoConnectForServiceStart(string.Empty, AppScope.AppSetting.DefaultPort);
                         break;
-                    case Setting.DEFAILT_CONNECTION.CLIENT:
+                    case Setting.DEFAULT_CONNECTION.CLIENT:
                         if (AppScope.DefaultConnectClient != null)
                         {
                             _reciever.AutoConnectForServiceStart(AppScope.DefaultConnectClient.Address, AppScope.DefaultConnectClient.Port);
@@ -128,7 +128,7 @@ namespace IxdeNor
                 // Settings are reread here, so a change of connection mode since start takes
                 // effect.
                 AppScope.ReadAppSetting();
-                if (AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.SERVER)
+                if (AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.SERVER)
                 {
                     // The restart flag is true only in server mode.
                     IsRestart = true;

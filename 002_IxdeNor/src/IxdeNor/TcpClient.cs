@@ -78,7 +78,7 @@ namespace IxdeNor
                 if (DisconnectListener != null)
                 {
                     //ServiceRestart時に先にクライアントとの接続が切断されるため若干遅延を入れる。
-                    if (AppScope.AppSetting.DefaultConnection == Setting.DEFAILT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null && _ipAddress == AppScope.DefaultConnectClient.Address && _port == AppScope.DefaultConnectClient.Port)
+                    if (AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null && _ipAddress == AppScope.DefaultConnectClient.Address && _port == AppScope.DefaultConnectClient.Port)
                     {
                         // This blocks the callback thread for one second before the disconnect
                         // listener is told.

@@ -9,7 +9,7 @@ using System.Text;
 
 namespace IxdeNor.Setting
 {
-    public enum DEFAILT_CONNECTION
+    public enum DEFAULT_CONNECTION
     {
         NONE,
         SERVER,
@@ -23,7 +23,7 @@ namespace IxdeNor.Setting
         public const int DEFAULT_PORT = 54321;
 
         [DataMember]
-        public DEFAILT_CONNECTION DefaultConnection;
+        public DEFAULT_CONNECTION DefaultConnection;
         [DataMember]
         public int ShownInformation;
 
