@@ -8,7 +8,7 @@ namespace IxdeNor.Tests
         [Fact]
         public void ConnectClientRoundTripsAsConnectEntity()
         {
-            var entity = Assert.IsType<JsonCommand.JsonConnectEntity>(JsonCommand.Parse(JsonCommand.GetConnectClinet("198.18.0.1", 54000)));
+            var entity = Assert.IsType<JsonCommand.JsonConnectEntity>(JsonCommand.Parse(JsonCommand.GetConnectClient("198.18.0.1", 54000)));
             Assert.Equal(1, entity.CMD);
             Assert.Equal("198.18.0.1", entity.ADDRESS);
             Assert.Equal(54000, entity.PORT);

@@ -115,7 +115,7 @@ namespace DORMELIO
                 {
                     //バックグラウンド起動時、自動起動では手動接続とする
                     AppScope.ManualConnect = true;
-                    AppScope.WritePipe(JsonCommand.GetConnectClinet(connectWindow.Address, connectWindow.Port));
+                    AppScope.WritePipe(JsonCommand.GetConnectClient(connectWindow.Address, connectWindow.Port));
                 }
             }
             else if (sender == PauseMenuItem)

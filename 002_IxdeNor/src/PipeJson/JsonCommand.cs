@@ -15,7 +15,7 @@ namespace PipeJson
         private const string _tagSubCmd = "SUBCMD";
 
         // Methods
-        public static string GetConnectClinet(string iAddress, int iPort)
+        public static string GetConnectClient(string iAddress, int iPort)
         {
             JsonConnectEntity entity1 = new JsonConnectEntity();
             // CMD 1 matches the connect branch in Parse, so the reply round-trips as
