@@ -49,7 +49,7 @@ namespace IxdeNor.Tests
                 rsa.ImportCspBlob(key);
                 byte[] secret = { 1, 2, 3, 4, 5, 6, 7, 8, 9 };
                 byte[] encrypted = rsa.Encrypt(secret, false);
-                Assert.Equal(EncryptUtility.ENCRYPT_DATE_SIEZ, encrypted.Length);
+                Assert.Equal(EncryptUtility.ENCRYPT_DATA_SIZE, encrypted.Length);
                 Marshal.Copy(encrypted, 0, block, encrypted.Length);
 
                 decrypt(block, plain, out int size);

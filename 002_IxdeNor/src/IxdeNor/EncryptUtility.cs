@@ -14,8 +14,8 @@ namespace IxdeNor
         /// 0x80 is 128 bytes, one block from a 1024-bit key; 0x75 is 117, that size minus 11 bytes
         /// of PKCS#1 v1.5 padding.
         /// </summary>
-        public const int ENCRYPT_DATE_SIEZ = 0x80;
-        public const int MAX_DATE_SIEZ = 0x75;
+        public const int ENCRYPT_DATA_SIZE = 0x80;
+        public const int MAX_DATA_SIZE = 0x75;
         private const int PUBLIC_KEY_SIZE = 0x400;
         public static byte[] PublicKey;
         private static RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(0x400);
