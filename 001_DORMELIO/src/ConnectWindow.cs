@@ -275,12 +275,12 @@ namespace DORMELIO
 					// The entry is removed and reinserted at the same index so the combo shows the
 					// new Name. Index 0 is selected meanwhile so the removed item is never
 					// selected.
-					int selecedIndex = this.ConnectionComboBox.SelectedIndex;
+					int selectedIndex = this.ConnectionComboBox.SelectedIndex;
 					this.ConnectionComboBox.SelectedIndex = 0;
-					ConnectionSettingEntity entity = this._connectionSettingEntityList[selecedIndex];
-					this._connectionSettingEntityList.RemoveAt(selecedIndex);
-					this._connectionSettingEntityList.Insert(selecedIndex, entity);
-					this.ConnectionComboBox.SelectedIndex = selecedIndex;
+					ConnectionSettingEntity entity = this._connectionSettingEntityList[selectedIndex];
+					this._connectionSettingEntityList.RemoveAt(selectedIndex);
+					this._connectionSettingEntityList.Insert(selectedIndex, entity);
+					this.ConnectionComboBox.SelectedIndex = selectedIndex;
 
 					this._EditMode(false);
 				}

@@ -40,7 +40,7 @@ namespace DORMELIO.Utility
         /// 対象チュートリアルファイルを開く
         /// </summary>
         /// <param name="iId">チュートリアルID</param>
-        public static bool Show(string iId, bool iFoceShow)
+        public static bool Show(string iId, bool iForceShow)
         {
             // ユーザ環境取得に失敗している場合は解析に利用するので何も出さない
             if (System.Environment.UserName == "SYSTEM")
@@ -48,7 +48,7 @@ namespace DORMELIO.Utility
                 // Under SYSTEM nothing is opened, and nothing is recorded as seen.
                 return false;
             }
-            if (!iFoceShow && !NeedShow(iId))
+            if (!iForceShow && !NeedShow(iId))
             {
                 return false;
             }

@@ -187,10 +187,10 @@ namespace IxdeNor {
                 _dataErrorReconnect = false;
                 // Client address and port are captured before DisConnect sets _tcpProcess to null.
                 bool bClient = _tcpProcess is TcpClient;
-                string strCliendAddress = null;
+                string strClientAddress = null;
                 int iClientPort = 0;
                 if (bClient) {
-                    strCliendAddress = ((TcpClient)_tcpProcess).IpAddress;
+                    strClientAddress = ((TcpClient)_tcpProcess).IpAddress;
                     iClientPort = ((TcpClient)_tcpProcess).Port;
                 }
                 AppScope.Log.Debug("DORMELIOReciver DisConnect02");
@@ -198,7 +198,7 @@ namespace IxdeNor {
                 // itself. This avoids starting a second one.
                 DisConnect(true, false);
                 if (bClient) {
-                    _tcpProcess = new TcpClient(strCliendAddress, iClientPort, OnConnect, OnDataRead, this.DisConnect);
+                    _tcpProcess = new TcpClient(strClientAddress, iClientPort, OnConnect, OnDataRead, this.DisConnect);
                     SendStatus(0x04, 0x01);
                 } else {
                     // The server restarts on the configured default port, not on any port used
@@ -216,10 +216,10 @@ namespace IxdeNor {
             lock (this) {
                 if (_tcpProcess == null) return;
                 bool bTcpServer = _tcpProcess is TcpServer;
-                string strCliendAddress = null;
+                string strClientAddress = null;
                 int iClientPort = 0;
                 if (!bTcpServer) {
-                    strCliendAddress = ((TcpClient)_tcpProcess).IpAddress;
+                    strClientAddress = ((TcpClient)_tcpProcess).IpAddress;
                     iClientPort = ((TcpClient)_tcpProcess).Port;
                 }
                 _tcpProcess.Close(iStayListen);
@@ -240,8 +240,8 @@ namespace IxdeNor {
                         SendStatus(0x04, 0x00);
                     } else if (bTcpServer == false &&
                         AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null &&
-                        strCliendAddress == AppScope.DefaultConnectClient.Address && iClientPort == AppScope.DefaultConnectClient.Port) {
-                        _tcpProcess = new TcpClient(strCliendAddress, iClientPort, OnConnect, OnDataRead, DisConnect);
+                        strClientAddress == AppScope.DefaultConnectClient.Address && iClientPort == AppScope.DefaultConnectClient.Port) {
+                        _tcpProcess = new TcpClient(strClientAddress, iClientPort, OnConnect, OnDataRead, DisConnect);
                         SendStatus(0x04, 0x01);
                     }
                 }

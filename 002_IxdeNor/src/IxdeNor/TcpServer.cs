@@ -67,7 +67,7 @@ namespace IxdeNor
         }
 
         //お喋り用TCPListener
-        private Dictionary<string, TcpListener> _listnerList = new Dictionary<string, TcpListener>();
+        private Dictionary<string, TcpListener> _listenerList = new Dictionary<string, TcpListener>();
         private volatile bool _isListen = false;
         private int _port;
         private System.Net.Sockets.TcpClient _client;
@@ -88,11 +88,11 @@ namespace IxdeNor
             _status = TCP_STATUS.CONNECTING;
             _port = iPort;
 
-            lock (_listnerList)
+            lock (_listenerList)
             {
                 foreach (var adr in adrList)
                 {
-                    if (_listnerList.ContainsKey(adr.ToString()))
+                    if (_listenerList.ContainsKey(adr.ToString()))
                     {
                         AppScope.Log.Debug("Skip:" + adr.ToString());
                         continue;
@@ -131,7 +131,7 @@ namespace IxdeNor
                     {
                         listener.BeginAcceptTcpClient(iAsyncCallback, listener);
 
-                        _listnerList.Add(adr.ToString(), listener);
+                        _listenerList.Add(adr.ToString(), listener);
                     }
                 }
 
@@ -148,7 +148,7 @@ namespace IxdeNor
                 return;
             }
 
-            lock (_listnerList)
+            lock (_listenerList)
             {
                 if (!_isListen)
                 {
@@ -216,9 +216,9 @@ namespace IxdeNor
                 AppScope.Log.Debug("_getIpAddressThread.Join End");
             }
 
-            lock (_listnerList)
+            lock (_listenerList)
             {
-                foreach (var l_listener in _listnerList.Values)
+                foreach (var l_listener in _listenerList.Values)
                 {
                     try
                     {
@@ -231,7 +231,7 @@ namespace IxdeNor
                     }
                 }
 
-                _listnerList.Clear();
+                _listenerList.Clear();
                 _isListen = false;
             }
             AppScope.Log.Debug("Exit StopListener");
@@ -260,11 +260,11 @@ namespace IxdeNor
                     //IPアドレスが追加された場合の対応
                     IPAddress[] adrs = _GetIPAddress();
                     List<IPAddress> l_addList = new List<IPAddress>();
-                    lock (_listnerList)
+                    lock (_listenerList)
                     {
                         foreach (var adr in adrs)
                         {
-                            if (!_listnerList.ContainsKey(adr.ToString()))
+                            if (!_listenerList.ContainsKey(adr.ToString()))
                             {
                                 l_addList.Add(adr);
                             }
