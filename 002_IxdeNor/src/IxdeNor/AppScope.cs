@@ -12,7 +12,6 @@ namespace IxdeNor
     /// </summary>
     internal class AppScope
     {
-        // Fields
         public static readonly string APPLICATION_DATA_PATH = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DORMELIO");
         public static readonly string CONNECTION_SETTING_PATH = System.IO.Path.Combine(APPLICATION_DATA_PATH, "ConnectionSetting");
         /// <summary>
@@ -25,7 +24,6 @@ namespace IxdeNor
         public const string SYSTEM_USER = "SYSTEM";
         public static global::IxdeNor.Setting.AppSettingEntity AppSetting = null;
 
-        // Methods
         public static void Initialize()
         {
             Log = new Logging.Logger(System.IO.Path.Combine(APPLICATION_DATA_PATH, "Log"), "DORMELIO.service");
@@ -70,7 +68,6 @@ namespace IxdeNor
             }
         }
 
-        // Events
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             // Runs only if Log was created by Initialize; a null Log here would throw inside the

@@ -8,7 +8,6 @@ namespace IxdeNor
     /// </summary>
     internal class EncryptUtility
     {
-        // Fields
         private static string CONTAINER_NAME = "0266693577d1e8a51624aa53c6fc33ba";
         /// <summary>
         /// 0x80 is 128 bytes, one block from a 1024-bit key; 0x75 is 117, that size minus 11 bytes
@@ -20,7 +19,6 @@ namespace IxdeNor
         public static byte[] PublicKey;
         private static RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(0x400);
 
-        // Methods
         public EncryptUtility()
         {
             CreateKeys();

@@ -34,7 +34,7 @@ namespace IxdeNor
                 // a mutex this process owns.
                 hasHandle = true;
 
-                // テスト用のコンソールアプリとして起動す②DORMELIONoServiceで使用されているため③
+                // テスト用のコンソールアプリとして起動する（DORMELIONoServiceで使用されているため）
                 if (System.Environment.UserInteractive && new FileInfo(@".\NOSERVICE").Exists)
                 {
                     IxdeNor service = new IxdeNor();

@@ -7,14 +7,12 @@ namespace PipeJson
 
     public class JsonCommand
     {
-        // Fields
         private const string _tagAddress = "ADDRESS";
         private const string _tagCmd = "CMD";
         private const string _tagPin = "PIN";
         private const string _tagPort = "PORT";
         private const string _tagSubCmd = "SUBCMD";
 
-        // Methods
         public static string GetConnectClient(string iAddress, int iPort)
         {
             JsonConnectEntity entity1 = new JsonConnectEntity();
@@ -125,11 +123,9 @@ namespace PipeJson
             }
         }
 
-        // Nested Types
         [DataContract]
         public class JsonConnectEntity : JsonSimpleEntity
         {
-            // Fields
             [DataMember]
             public string ADDRESS;
             [DataMember]
@@ -139,7 +135,6 @@ namespace PipeJson
         [DataContract]
         public class JsonPinEntity : JsonSimpleEntity
         {
-            // Fields
             [DataMember]
             public string PIN;
         }
@@ -147,7 +142,6 @@ namespace PipeJson
         [DataContract]
         public class JsonSimpleEntity
         {
-            // Fields
             [DataMember]
             public byte CMD;
         }
@@ -155,7 +149,6 @@ namespace PipeJson
         [DataContract]
         public class JsonSubCmdEntity : JsonSimpleEntity
         {
-            // Fields
             [DataMember]
             public byte SUBCMD;
         }
@@ -163,7 +156,6 @@ namespace PipeJson
         [DataContract]
         public class JsonValueEntity : JsonSubCmdEntity
         {
-            // Fields
             [DataMember]
             public string VALUE;
         }
