@@ -25,8 +25,8 @@ namespace DORMELIO
 		//編集キャンセル
 		private bool _editCancel = false;
 		//塗りで選択が変更された際の例外を阻止するイベントハンドラ
-		Object _addressChangedEventHandler = null;
-		Object _portChangedEventHandler = null;
+		TextChangedEventHandler _addressChangedEventHandler = null;
+		TextChangedEventHandler _portChangedEventHandler = null;
 		//アドレスまたはポートが変更されている
 		private bool _changedText = false;
 		//直接入力のデフォルトポート
@@ -117,9 +117,9 @@ namespace DORMELIO
 
 			//アドレスポート変更監視設定
 			this._addressChangedEventHandler = new TextChangedEventHandler(AddressTextBox_TextChanged);
-			this.AddressTextBox.TextChanged += (TextChangedEventHandler)this._addressChangedEventHandler;
+			this.AddressTextBox.TextChanged += this._addressChangedEventHandler;
 			this._portChangedEventHandler = new TextChangedEventHandler(PortTextBox_TextChanged);
-			this.PortTextBox.TextChanged += (TextChangedEventHandler)this._portChangedEventHandler;
+			this.PortTextBox.TextChanged += this._portChangedEventHandler;
 		}
 
 		/// <summary>
@@ -213,12 +213,12 @@ namespace DORMELIO
 			// fills the boxes directly.
 			if(this._addressChangedEventHandler != null)
 			{
-				this.AddressTextBox.TextChanged -= (TextChangedEventHandler)this._addressChangedEventHandler;
-				this.PortTextBox.TextChanged -= (TextChangedEventHandler)this._portChangedEventHandler;
+				this.AddressTextBox.TextChanged -= this._addressChangedEventHandler;
+				this.PortTextBox.TextChanged -= this._portChangedEventHandler;
 				this.AddressTextBox.Text = this._selectedConnectionSetting.Address;
 				this.PortTextBox.Text = this._selectedConnectionSetting.Port.ToString();
-				this.AddressTextBox.TextChanged += (TextChangedEventHandler)this._addressChangedEventHandler;
-				this.PortTextBox.TextChanged += (TextChangedEventHandler)this._portChangedEventHandler;
+				this.AddressTextBox.TextChanged += this._addressChangedEventHandler;
+				this.PortTextBox.TextChanged += this._portChangedEventHandler;
 			}
 			else
 			{
@@ -467,12 +467,12 @@ namespace DORMELIO
 				// user edit that jumps to the one-time entry.
 				if (this._selectedConnectionSetting != null)
 				{
-					this.AddressTextBox.TextChanged -= (TextChangedEventHandler)this._addressChangedEventHandler;
-					this.PortTextBox.TextChanged -= (TextChangedEventHandler)this._portChangedEventHandler;
+					this.AddressTextBox.TextChanged -= this._addressChangedEventHandler;
+					this.PortTextBox.TextChanged -= this._portChangedEventHandler;
 					this.AddressTextBox.Text = this._selectedConnectionSetting.Address;
 					this.PortTextBox.Text = this._selectedConnectionSetting.Port.ToString();
-					this.AddressTextBox.TextChanged += (TextChangedEventHandler)this._addressChangedEventHandler;
-					this.PortTextBox.TextChanged += (TextChangedEventHandler)this._portChangedEventHandler;
+					this.AddressTextBox.TextChanged += this._addressChangedEventHandler;
+					this.PortTextBox.TextChanged += this._portChangedEventHandler;
 				}
 			}
 		}

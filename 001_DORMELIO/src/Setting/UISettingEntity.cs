@@ -104,8 +104,7 @@ namespace DORMELIO.Setting
                     * Unicodeを指定する。*/
                     using (StreamReader sr = new StreamReader(fs, Encoding.Unicode))
                     {
-                        string strLine = null;
-                        strLine = sr.ReadToEnd();
+                        string strLine = sr.ReadToEnd();
                         // Malformed JSON yields defaults, and the bad file stays as it is until
                         // the next Write.
                         try
@@ -153,7 +152,6 @@ namespace DORMELIO.Setting
             // Replaces the whole file, in UTF-16 to match what Read decodes.
             using (StreamWriter sw = new StreamWriter(Path.Combine(_TargetPath, FILE_NAME), false, Encoding.Unicode))
             {
-                ToJson();
                 sw.Write(ToJson());
                 sw.Flush();
                 sw.Close();

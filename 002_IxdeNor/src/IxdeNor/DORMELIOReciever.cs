@@ -289,7 +289,6 @@ namespace IxdeNor {
                     } else {
                         PipeJson.JsonCommand.JsonPinEntity cmdPinEntity = cmdEntity as PipeJson.JsonCommand.JsonPinEntity;
                         if (cmdPinEntity != null) {
-                            byte[] bytes = System.Text.Encoding.Unicode.GetBytes(cmdPinEntity.PIN);
                             PinInput(cmdPinEntity.PIN);
                         } else {
                             OnJsonCmd(cmdEntity.CMD, null, 0);

@@ -157,7 +157,7 @@ namespace IxdeNor
                 }
 
                 TcpListener listener = (TcpListener)ar.AsyncState;
-                AppScope.Log.Debug("接続要求。 Address=" + ((IPEndPoint)listener.LocalEndpoint).Address.ToString() + " Port=" + ((IPEndPoint)listener.LocalEndpoint).Port.ToString()); ;
+                AppScope.Log.Debug("接続要求。 Address=" + ((IPEndPoint)listener.LocalEndpoint).Address.ToString() + " Port=" + ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
 
                 _client = listener.EndAcceptTcpClient(ar);
                 _status = TCP_STATUS.CONNECTED;
@@ -166,7 +166,7 @@ namespace IxdeNor
                 _client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 _client.Client.LingerState = new LingerOption(true, 1);
 
-                AppScope.Log.Debug("クライアントが接続しました。 Address=" + ((IPEndPoint)listener.LocalEndpoint).Address.ToString() + " Port=" + ((IPEndPoint)listener.LocalEndpoint).Port.ToString()); ;
+                AppScope.Log.Debug("クライアントが接続しました。 Address=" + ((IPEndPoint)listener.LocalEndpoint).Address.ToString() + " Port=" + ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
 
                 //データ読み込みイベント設定
                 SetupDataReadEvent(_client.GetStream());

@@ -15,43 +15,40 @@ namespace PipeJson
 
         public static string GetConnectClient(string iAddress, int iPort)
         {
-            JsonConnectEntity entity1 = new JsonConnectEntity();
+            JsonConnectEntity entity = new JsonConnectEntity();
             // CMD 1 matches the connect branch in Parse, so the reply round-trips as
             // JsonConnectEntity.
-            entity1.CMD = 1;
-            entity1.ADDRESS = iAddress;
-            entity1.PORT = iPort;
-            JsonConnectEntity obj2 = entity1;
+            entity.CMD = 1;
+            entity.ADDRESS = iAddress;
+            entity.PORT = iPort;
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
             {
-                new DataContractJsonSerializer(typeof(JsonConnectEntity)).WriteObject((System.IO.Stream)stream, obj2);
+                new DataContractJsonSerializer(typeof(JsonConnectEntity)).WriteObject(stream, entity);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
         public static string GetInputPinCode(string iPin)
         {
-            JsonPinEntity entity1 = new JsonPinEntity();
+            JsonPinEntity entity = new JsonPinEntity();
             // CMD 7 matches the PIN branch in Parse.
-            entity1.CMD = 7;
-            entity1.PIN = iPin;
-            JsonPinEntity obj2 = entity1;
+            entity.CMD = 7;
+            entity.PIN = iPin;
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
             {
-                new DataContractJsonSerializer(typeof(JsonPinEntity)).WriteObject((System.IO.Stream)stream, obj2);
+                new DataContractJsonSerializer(typeof(JsonPinEntity)).WriteObject(stream, entity);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
         public static string GetSimpleCmd(CMD iCmd)
         {
-            JsonSimpleEntity entity1 = new JsonSimpleEntity();
+            JsonSimpleEntity entity = new JsonSimpleEntity();
             // Only enum values within byte range survive this cast unchanged.
-            entity1.CMD = (byte)iCmd;
-            JsonSimpleEntity obj2 = entity1;
+            entity.CMD = (byte)iCmd;
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
             {
-                new DataContractJsonSerializer(typeof(JsonSimpleEntity)).WriteObject((System.IO.Stream)stream, obj2);
+                new DataContractJsonSerializer(typeof(JsonSimpleEntity)).WriteObject(stream, entity);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
@@ -67,7 +64,7 @@ namespace PipeJson
             {
                 stream.Write(buffer, 0, buffer.Length);
                 stream.Seek(0L, System.IO.SeekOrigin.Begin);
-                object obj2 = new DataContractJsonSerializer(typeof(JsonSimpleEntity)).ReadObject((System.IO.Stream)stream);
+                object obj2 = new DataContractJsonSerializer(typeof(JsonSimpleEntity)).ReadObject(stream);
                 // Codes 0, 2, 5 and any unknown value return the base entity with only CMD filled
                 // in.
                 switch (((JsonSimpleEntity)obj2).CMD)
@@ -80,7 +77,7 @@ namespace PipeJson
                             // Rewind needed because the first ReadObject left the stream at its
                             // end.
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
-                            obj2 = new DataContractJsonSerializer(typeof(JsonConnectEntity)).ReadObject((System.IO.Stream)stream);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonConnectEntity)).ReadObject(stream);
                             break;
                         }
                     case 2:
@@ -90,13 +87,13 @@ namespace PipeJson
                     case 3:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
-                            obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject((System.IO.Stream)stream);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject(stream);
                             break;
                         }
                     case 4:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
-                            obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject((System.IO.Stream)stream);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject(stream);
                             break;
                         }
                     case 5:
@@ -105,13 +102,13 @@ namespace PipeJson
                     case 6:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
-                            obj2 = new DataContractJsonSerializer(typeof(JsonValueEntity)).ReadObject((System.IO.Stream)stream);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonValueEntity)).ReadObject(stream);
                             break;
                         }
                     case 7:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
-                            obj2 = new DataContractJsonSerializer(typeof(JsonPinEntity)).ReadObject((System.IO.Stream)stream);
+                            obj2 = new DataContractJsonSerializer(typeof(JsonPinEntity)).ReadObject(stream);
                             break;
                         }
                     default:
