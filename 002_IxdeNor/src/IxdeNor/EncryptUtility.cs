@@ -17,7 +17,7 @@ namespace IxdeNor
         public const int MAX_DATA_SIZE = 0x75;
         private const int PUBLIC_KEY_SIZE = 0x400;
         public static byte[] PublicKey;
-        private static RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(0x400);
+        private static RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(PUBLIC_KEY_SIZE);
 
         public EncryptUtility()
         {

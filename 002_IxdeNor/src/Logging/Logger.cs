@@ -27,7 +27,7 @@ namespace Logging
                 }
                 // Including the user name keeps separate processes running as different accounts
                 // from sharing one file.
-                string path = Path.Combine(iDir, iFileNameWithoutExtension + "." + Environment.UserName + ".txt");
+                string path = Path.Combine(iDir, iFileNameWithoutExtension + "." + Environment.UserName + EXTENSION);
                 FileInfo info = new FileInfo(path);
                 if (info.Exists)
                 {
@@ -85,7 +85,7 @@ namespace Logging
                 // Estimates bytes as two per char for UTF-16, ignoring the timestamp and newline,
                 // so actual size runs somewhat larger.
                 this._size += iText.Length * 2L;
-                if (0x300000L <= this._size)
+                if (ROLLING_SIZE <= this._size)
                 {
                     this.Rolling();
                 }
@@ -101,8 +101,8 @@ namespace Logging
             {
                 this._sw.Close();
                 this._sw = null;
-                string sourceFileName = Path.Combine(this._dir, this._fileNameWithoutExtension + "." + Environment.UserName + ".txt");
-                string destFileName = Path.Combine(this._dir, this._fileNameWithoutExtension + "." + Environment.UserName + ".Rolling.txt");
+                string sourceFileName = Path.Combine(this._dir, this._fileNameWithoutExtension + "." + Environment.UserName + EXTENSION);
+                string destFileName = Path.Combine(this._dir, this._fileNameWithoutExtension + "." + Environment.UserName + ".Rolling" + EXTENSION);
                 // Deleting first is required because File.Move fails if the destination exists;
                 // only one previous log is kept.
                 File.Delete(destFileName);
