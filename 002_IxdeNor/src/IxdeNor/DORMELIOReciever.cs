@@ -199,12 +199,12 @@ namespace IxdeNor {
                 DisConnect(true, false);
                 if (bClient) {
                     _tcpProcess = new TcpClient(strClientAddress, iClientPort, OnConnect, OnDataRead, this.DisConnect);
-                    SendStatus(0x04, 0x01);
+                    SendStatus((byte)PipeJson.CMD.WORKING, (byte)PipeJson.CMD.TCP_START_CLIENT);
                 } else {
                     // The server restarts on the configured default port, not on any port used
                     // before.
                     _tcpProcess = TcpServer.Start(AppScope.AppSetting.DefaultPort, OnConnect, OnDataRead, DisConnect);
-                    SendStatus(0x04, 0x00);
+                    SendStatus((byte)PipeJson.CMD.WORKING, (byte)PipeJson.CMD.TCP_START_SERVER);
                 }
             }
         }
@@ -224,7 +224,7 @@ namespace IxdeNor {
                 }
                 _tcpProcess.Close(iStayListen);
                 _tcpProcess = null;
-                SendStatus(0x02, 0x00);
+                SendStatus((byte)PipeJson.CMD.TCP_DISCONNECT, 0x00);
 
                 // Settings are read again so the reconnect decision uses the current default
                 // connection.
@@ -237,12 +237,12 @@ namespace IxdeNor {
                     // match the default client exactly.
                     if (bTcpServer && AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.SERVER) {
                         _tcpProcess = TcpServer.Start(AppScope.AppSetting.DefaultPort, OnConnect, OnDataRead, DisConnect);
-                        SendStatus(0x04, 0x00);
+                        SendStatus((byte)PipeJson.CMD.WORKING, (byte)PipeJson.CMD.TCP_START_SERVER);
                     } else if (bTcpServer == false &&
                         AppScope.AppSetting.DefaultConnection == Setting.DEFAULT_CONNECTION.CLIENT && AppScope.DefaultConnectClient != null &&
                         strClientAddress == AppScope.DefaultConnectClient.Address && iClientPort == AppScope.DefaultConnectClient.Port) {
                         _tcpProcess = new TcpClient(strClientAddress, iClientPort, OnConnect, OnDataRead, DisConnect);
-                        SendStatus(0x04, 0x01);
+                        SendStatus((byte)PipeJson.CMD.WORKING, (byte)PipeJson.CMD.TCP_START_CLIENT);
                     }
                 }
             }
@@ -312,9 +312,9 @@ namespace IxdeNor {
                 if (string.IsNullOrEmpty(iAddress)) {
                     // An empty address means server mode, command 0; otherwise the service
                     // connects as a client, command 1.
-                    OnJsonCmd(0, string.Empty, iPort);
+                    OnJsonCmd((byte)PipeJson.CMD.TCP_START_SERVER, string.Empty, iPort);
                 } else {
-                    OnJsonCmd(1, iAddress, iPort);
+                    OnJsonCmd((byte)PipeJson.CMD.TCP_START_CLIENT, iAddress, iPort);
                 }
             }
         }
@@ -324,8 +324,8 @@ namespace IxdeNor {
             // Commands that do not set a status report disconnected with no sub-status.
             PipeJson.CMD stat = PipeJson.CMD.TCP_DISCONNECT;
             PipeJson.CMD subStat = PipeJson.CMD.NONE;
-            switch (iCmd) {
-                case 0:     // Master TCP Connect
+            switch ((PipeJson.CMD)iCmd) {
+                case PipeJson.CMD.TCP_START_SERVER: // Master TCP Connect
                     if (_tcpProcess != null) {
                         AppScope.Log.Debug("DORMELIOReciver OnJsonCmd01");
                         // Reconnect is disabled so the old connection's auto reconnect does not
@@ -336,7 +336,7 @@ namespace IxdeNor {
                     stat = PipeJson.CMD.WORKING;
                     subStat = PipeJson.CMD.TCP_START_SERVER;
                     break;
-                case 1:     // Client TCP Connect
+                case PipeJson.CMD.TCP_START_CLIENT: // Client TCP Connect
                     if (_tcpProcess != null) {
                         AppScope.Log.Debug("DORMELIOReciver OnJsonCmd02");
                         DisConnect(true, false);
@@ -352,7 +352,7 @@ namespace IxdeNor {
                         subStat = PipeJson.CMD.NONE;
                     }
                     break;
-                case 2:     // Disconnect（app→service）
+                case PipeJson.CMD.TCP_DISCONNECT: // Disconnect（app→service）
                     if (_tcpProcess != null) {
                         // The core is sent the disconnect command first; a failure is ignored so
                         // the local disconnect still runs.
@@ -369,7 +369,7 @@ namespace IxdeNor {
                     stat = PipeJson.CMD.WORKING;
                     subStat = PipeJson.CMD.TCP_DISCONNECT;
                     break;
-                case 5:     // App→status requests
+                case PipeJson.CMD.ASK_STATES: // App→status requests
                     if (_tcpProcess != null) {
                         if (_tcpProcess.Status == TcpProcess.TCP_STATUS.CONNECTING) {
                             stat = PipeJson.CMD.WORKING;
@@ -382,11 +382,11 @@ namespace IxdeNor {
                         }
                     }
                     break;
-                case 10:    // Configuration read request
+                case PipeJson.CMD.UPDATE_SETTING: // Configuration read request
                     AppScope.ReadAppSetting();
                     // Configuration reload sends no status reply.
                     return;
-                case 3:     // Sleep
+                case PipeJson.CMD.SLEEP: // Sleep
                     // Toggles sleep. OK or NG reports the state read back after the toggle, so OK
                     // means now asleep.
                     Suspend(!IsSuspend());
@@ -394,11 +394,11 @@ namespace IxdeNor {
                     if (IsSuspend()) subStat = PipeJson.CMD.OK;
                     else subStat = PipeJson.CMD.NG;
                     break;
-                case 11:    // Pin Delete
+                case PipeJson.CMD.DELETE_ALL_PIN: // Pin Delete
                     DeleteAllPin();
                     // Deleting PINs sends no status reply.
                     return;
-                case 100:   // 100
+                case PipeJson.CMD.TEST_100:
                     stat = PipeJson.CMD.TEST_100;
                     break;
                 default:
@@ -408,8 +408,8 @@ namespace IxdeNor {
             SendStatus((byte)stat, (byte)subStat);
             // A status request made while asleep gets a second status telling the app that sleep
             // is active.
-            if (iCmd == 5 && IsSuspend()) {
-                SendStatus(0x03, 0x08);     // Sleep for request(autodetect & config only)
+            if (iCmd == (byte)PipeJson.CMD.ASK_STATES && IsSuspend()) {
+                SendStatus((byte)PipeJson.CMD.SLEEP, (byte)PipeJson.CMD.OK);     // Sleep for request(autodetect & config only)
             }
         }
 
@@ -458,8 +458,8 @@ namespace IxdeNor {
 
         private void _Decrypt(IntPtr ipEncryptData, IntPtr opDecryptData, out int opSize) {
             // Always reads a fixed 128-byte encrypted block from the native pointer.
-            Byte[] bKeyData = new Byte[128];
-            Marshal.Copy(ipEncryptData, bKeyData, 0, 128);
+            Byte[] bKeyData = new Byte[EncryptUtility.ENCRYPT_DATA_SIZE];
+            Marshal.Copy(ipEncryptData, bKeyData, 0, EncryptUtility.ENCRYPT_DATA_SIZE);
 
             Byte[] bDecryptData = null;
             try {
@@ -480,9 +480,9 @@ namespace IxdeNor {
                 // calling event thread.
                 Thread.Sleep(5000);
                 if (string.IsNullOrEmpty(_autoConnectRequestAddress)) {
-                    OnJsonCmd(0, string.Empty, _autoConnectRequestPort);
+                    OnJsonCmd((byte)PipeJson.CMD.TCP_START_SERVER, string.Empty, _autoConnectRequestPort);
                 } else {
-                    OnJsonCmd(1, _autoConnectRequestAddress, _autoConnectRequestPort);
+                    OnJsonCmd((byte)PipeJson.CMD.TCP_START_CLIENT, _autoConnectRequestAddress, _autoConnectRequestPort);
                 }
                 // The pending request is replayed only once.
                 _autoConnectRequestPort = -1;

@@ -16,9 +16,9 @@ namespace PipeJson
         public static string GetConnectClient(string iAddress, int iPort)
         {
             JsonConnectEntity entity = new JsonConnectEntity();
-            // CMD 1 matches the connect branch in Parse, so the reply round-trips as
+            // TCP_START_CLIENT matches the connect branch in Parse, so the reply round-trips as
             // JsonConnectEntity.
-            entity.CMD = 1;
+            entity.CMD = (byte)CMD.TCP_START_CLIENT;
             entity.ADDRESS = iAddress;
             entity.PORT = iPort;
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
@@ -31,8 +31,8 @@ namespace PipeJson
         public static string GetInputPinCode(string iPin)
         {
             JsonPinEntity entity = new JsonPinEntity();
-            // CMD 7 matches the PIN branch in Parse.
-            entity.CMD = 7;
+            // CHECK_PIN matches the PIN branch in Parse.
+            entity.CMD = (byte)CMD.CHECK_PIN;
             entity.PIN = iPin;
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
             {
@@ -65,14 +65,14 @@ namespace PipeJson
                 stream.Write(buffer, 0, buffer.Length);
                 stream.Seek(0L, System.IO.SeekOrigin.Begin);
                 object obj2 = new DataContractJsonSerializer(typeof(JsonSimpleEntity)).ReadObject(stream);
-                // Codes 0, 2, 5 and any unknown value return the base entity with only CMD filled
-                // in.
-                switch (((JsonSimpleEntity)obj2).CMD)
+                // TCP_START_SERVER, TCP_DISCONNECT, ASK_STATES and any unknown value return the base
+                // entity with only CMD filled in.
+                switch ((CMD)((JsonSimpleEntity)obj2).CMD)
                 {
-                    case 0:
+                    case CMD.TCP_START_SERVER:
                         break;
 
-                    case 1:
+                    case CMD.TCP_START_CLIENT:
                         {
                             // Rewind needed because the first ReadObject left the stream at its
                             // end.
@@ -80,32 +80,32 @@ namespace PipeJson
                             obj2 = new DataContractJsonSerializer(typeof(JsonConnectEntity)).ReadObject(stream);
                             break;
                         }
-                    case 2:
+                    case CMD.TCP_DISCONNECT:
                         break;
 
-                    // Codes 3 and 4 share the sub-command shape; only 6 carries VALUE as well.
-                    case 3:
+                    // SLEEP and WORKING share the sub-command shape; only SHOW_PIN_INPUT carries VALUE as well.
+                    case CMD.SLEEP:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
                             obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject(stream);
                             break;
                         }
-                    case 4:
+                    case CMD.WORKING:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
                             obj2 = new DataContractJsonSerializer(typeof(JsonSubCmdEntity)).ReadObject(stream);
                             break;
                         }
-                    case 5:
+                    case CMD.ASK_STATES:
                         break;
 
-                    case 6:
+                    case CMD.SHOW_PIN_INPUT:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
                             obj2 = new DataContractJsonSerializer(typeof(JsonValueEntity)).ReadObject(stream);
                             break;
                         }
-                    case 7:
+                    case CMD.CHECK_PIN:
                         {
                             stream.Seek(0L, System.IO.SeekOrigin.Begin);
                             obj2 = new DataContractJsonSerializer(typeof(JsonPinEntity)).ReadObject(stream);
