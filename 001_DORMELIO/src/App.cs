@@ -94,7 +94,7 @@ namespace DORMELIO
 
             boot.Dispose(); boot = null;
 
-            if (System.Environment.UserName != "SYSTEM")
+            if (System.Environment.UserName != AppScope.SYSTEM_USER)
             {
                 DORMELIO.InfoWindow.ShowMsg();
             }

@@ -49,7 +49,7 @@ namespace DORMELIO
                     break;
                 case CMD.WORKING:
                     // The ring turns while the service waits as server (0) or connects as client (1).
-                    this.WorkingRing.IsLoading = subCmd != null && subCmd.SUBCMD <= 1;
+                    this.WorkingRing.IsLoading = subCmd != null && subCmd.SUBCMD <= (byte)CMD.TCP_START_CLIENT;
                     break;
                 case CMD.SLEEP:
                     if (subCmd != null && subCmd.SUBCMD == (byte)CMD.OK)

@@ -157,7 +157,7 @@ namespace DORMELIO
             }
 
             //バックグラウンドから起動する
-            if (noOpenSettingTab && System.Environment.UserName != @"SYSTEM")
+            if (noOpenSettingTab && System.Environment.UserName != AppScope.SYSTEM_USER)
             {
                 // When the process runs as the SYSTEM account, no background launch request is
                 // sent.
@@ -255,15 +255,16 @@ namespace DORMELIO
                     break;
                 case CMD.WORKING:
                     // Only a JsonSubCmdEntity carries SUBCMD. A plain entity, or a SUBCMD other
-                    // than 0 or 1, keeps the current icon but still updates the menu state.
+                    // than TCP_START_SERVER or TCP_START_CLIENT, keeps the current icon but still
+                    // updates the menu state.
                     JsonCommand.JsonSubCmdEntity subCmd = jsonEntity as JsonCommand.JsonSubCmdEntity;
                     if (subCmd != null)
                     {
-                        if (subCmd.SUBCMD == 0)
+                        if (subCmd.SUBCMD == (byte)CMD.TCP_START_SERVER)
                         {
                             TaskTrayNotifyIcon.Icon = Properties.Resources.AcceptConnectButtonIcon;
                         }
-                        else if (subCmd.SUBCMD == 1)
+                        else if (subCmd.SUBCMD == (byte)CMD.TCP_START_CLIENT)
                         {
                             TaskTrayNotifyIcon.Icon = Properties.Resources.ConnectButtonIcon;
                         }

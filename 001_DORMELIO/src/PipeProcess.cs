@@ -150,7 +150,7 @@ namespace DORMELIO
             {
                 // A missing service mutex means the service is not running, so the write is
                 // skipped and false is returned. Access denied still means the mutex exists.
-                System.Threading.Mutex.OpenExisting("Global\\PCKBOTPCServiceProcess").Close();
+                System.Threading.Mutex.OpenExisting(AppScope.MUTEX_SERVICE_PROCESS_NAME).Close();
             }
             catch (UnauthorizedAccessException)
             {

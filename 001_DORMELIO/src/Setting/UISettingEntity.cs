@@ -53,7 +53,7 @@ namespace DORMELIO.Setting
             {
                 // SYSTEM reads and writes the all-users location, and every other account uses its
                 // own.
-                if (System.Environment.UserName == "SYSTEM")
+                if (System.Environment.UserName == AppScope.SYSTEM_USER)
                 {
                     return AppScope.APPLICATION_DATA_PATH;
                 }

@@ -43,7 +43,7 @@ namespace DORMELIO.Utility
         public static bool Show(string iId, bool iForceShow)
         {
             // ユーザ環境取得に失敗している場合は解析に利用するので何も出さない
-            if (System.Environment.UserName == "SYSTEM")
+            if (System.Environment.UserName == AppScope.SYSTEM_USER)
             {
                 // Under SYSTEM nothing is opened, and nothing is recorded as seen.
                 return false;
