@@ -149,7 +149,7 @@ namespace DORMELIO
             }
             else if(sender == HelpMenuItem)
             {
-                TutorialUtility.Show("10", true);
+                TutorialUtility.Show(TutorialUtility.FIRST_TIME, true);
             }
             else if (sender == ShowIpMenuItem)
             {

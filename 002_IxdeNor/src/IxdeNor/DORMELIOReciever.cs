@@ -164,8 +164,8 @@ namespace IxdeNor {
             return 1;
         }
         void OnConnect() {
-            // Tells the core the role: 0 for server, 1 for client.
-            AlertConnect(_tcpProcess is TcpServer ? (byte)0 : (byte)1);
+            // Tells the core the role: TCP_START_SERVER for server, TCP_START_CLIENT for client.
+            AlertConnect(_tcpProcess is TcpServer ? (byte)PipeJson.CMD.TCP_START_SERVER : (byte)PipeJson.CMD.TCP_START_CLIENT);
         }
 
         bool OnDataRead(Byte[] iBuf, int iSize) {
