@@ -34,7 +34,7 @@ namespace DORMELIO
         public static PipeProcess Pipe;
         private static ServerPipeAction _serverPipeAction = new ServerPipeAction();
         public static volatile NotifyIconWrapper NotifyIconWrapper;
-        public static volatile MainWindow MainWindows;
+        public static volatile MainWindow MainWindow;
         public static IntPtr hMutex;
 
         [DllImport("kernel32", SetLastError = true)]
@@ -66,7 +66,7 @@ namespace DORMELIO
             Log.Debug("Entry Initialize. USER_NAME=" + Environment.UserName);
 
             Debug.WriteLine("Enter Initialize");
-            MainWindows = iMainWindow;
+            MainWindow = iMainWindow;
             NotifyIconWrapper = iNotifyIconWrapper;
 
             Debug.WriteLine("new PipeProcess(_serverPipeAction.OnPipeConnect)");
@@ -144,11 +144,11 @@ namespace DORMELIO
         }
         public static void Shutdown()
         {
-            if(MainWindows != null) {
+            if(MainWindow != null) {
                 // Shutdown is marshalled onto the main window's dispatcher because it disposes the
                 // tray icon and ends the WPF application, which must happen on the UI thread.
                 // Without a main window nothing shuts down.
-                MainWindows.Dispatcher.BeginInvoke(new Action(delegate
+                MainWindow.Dispatcher.BeginInvoke(new Action(delegate
                 {
                     NotifyIconWrapper.Dispose();
                     NotifyIconWrapper = null;

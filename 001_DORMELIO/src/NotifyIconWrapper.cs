@@ -184,17 +184,17 @@ namespace DORMELIO
         {
             //ウィンドウが最小化されている場合は
             //元のサイズに戻す処理
-            if (AppScope.MainWindows.WindowState == WindowState.Minimized)
+            if (AppScope.MainWindow.WindowState == WindowState.Minimized)
             {
                 // The window is restored before Show and Activate, because activating a minimized
                 // window leaves it minimized.
-                AppScope.MainWindows.WindowState = WindowState.Normal;
+                AppScope.MainWindow.WindowState = WindowState.Normal;
             }
 
             //ウィンドウをアクティブにする
-            AppScope.MainWindows.Show();
-            AppScope.MainWindows.Activate();
-            AppScope.MainWindows.ShowInTaskbar = true;
+            AppScope.MainWindow.Show();
+            AppScope.MainWindow.Activate();
+            AppScope.MainWindow.ShowInTaskbar = true;
         }
 
         private void TaskTrayNotifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)

@@ -54,13 +54,13 @@ namespace DORMELIO
                     continue;
                 }
 
-                AppScope.MainWindows.Dispatcher.BeginInvoke(new Action(delegate
+                AppScope.MainWindow.Dispatcher.BeginInvoke(new Action(delegate
                 {
                     if (AppScope.NotifyIconWrapper != null)
                     {
                         AppScope.NotifyIconWrapper.OnPipeRead(entity);
                     }
-                    AppScope.MainWindows.OnPipeRead(entity);
+                    AppScope.MainWindow.OnPipeRead(entity);
                     AppScope.UpdateJsonCmdStatus((CMD)entity.CMD);
                 }));
             }
