@@ -100,7 +100,7 @@ namespace DORMELIO.Setting
                 using (FileStream fs = new FileStream(filePath, FileMode.Open,
                     FileAccess.Read, FileShare.ReadWrite))
                 {
-                    /* 読み込み時はUTF-16（UUCWENCODE=UTF-16LE）であることを想定して動作しているため、
+                    /* 読み込み時はUTF-16（Unicode=UTF-16LE）であることを想定して動作しているため、
                     * Unicodeを指定する。*/
                     using (StreamReader sr = new StreamReader(fs, Encoding.Unicode))
                     {
