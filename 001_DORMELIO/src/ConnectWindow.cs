@@ -100,7 +100,7 @@ namespace DORMELIO
 				_connectionSettingEntityList.Insert(0, onetimeConnectionSetting);
 			}
 
-			//ComobBoxをバインドします
+			//ComboBoxをバインドします
 			var binding = new Binding();
 			binding.Source = this._connectionSettingEntityList;
 			binding.Mode = BindingMode.OneWay;

@@ -209,7 +209,7 @@ namespace IxdeNor {
             }
         }
 
-        public void DisConnect(bool iDesableReconnect, bool iStayListen) {
+        public void DisConnect(bool iDisableReconnect, bool iStayListen) {
             // The core is alerted even when no connection exists, before the lock is taken.
             AlertDisConnect();
 
@@ -231,7 +231,7 @@ namespace IxdeNor {
                 AppScope.ReadAppSetting();
 
                 // 自動再接続(デフォルト接続が同じかどうか判別する)
-                if (!iDesableReconnect) {
+                if (!iDisableReconnect) {
                     // A server is restarted only when the default is server mode. A client is
                     // restarted only when the default is client mode and the address and port
                     // match the default client exactly.
